@@ -1,0 +1,40 @@
+/*
+ * Reports whether any thread holds an object's monitor, including the calling thread, by testing
+ * the lock from a separate thread-pool task and waiting for it to finish.
+ */
+using System;
+using System.Threading.Tasks;
+using System.Threading;
+using System.Diagnostics.Contracts;
+
+
+namespace Symbol.Extensions.Compatibility.System.Threading
+{
+      public class MonitorHelper
+        {
+            public static bool IsEntered(Object synRoot)
+            {
+                if (synRoot == null)
+                {
+                    throw new ArgumentNullException("syncRoot");
+                }
+
+                bool isAlreadyEntered = false;
+
+                // The test runs on another thread because monitors are reentrant: TryEnter would
+                // succeed on a thread that already owns the lock. When the test does get the lock,
+                // it releases it at once.
+                Task task = Task.Run(() =>
+                {
+                    isAlreadyEntered = !Monitor.TryEnter(synRoot);
+                    if (!isAlreadyEntered)
+                    {
+                        Monitor.Exit(synRoot);
+                    }
+                });
+                task.Wait();
+
+                return isAlreadyEntered;
+            }
+        }
+    }

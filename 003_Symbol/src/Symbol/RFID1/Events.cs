@@ -1,0 +1,21 @@
+namespace Symbol.RFID1
+{
+    public class Events
+    {
+        public event ReadNotifyHandler ReadNotify;
+        public event StatusNotifyHandler StatusNotify;
+        public bool OnReadNotify(object sender, IReaderTag readerTag)
+        {
+            var func = ReadNotify;
+            // Returns false when nobody subscribes. With several handlers, the last handler's
+            // result is returned.
+            return func?.Invoke(sender, readerTag) ?? new bool();
+        }
+
+        public void OnStatusNotify(object sender, IReaderTag readerTag)
+        {
+            var func = StatusNotify;
+            func?.Invoke(sender, readerTag);
+        }   
+    }
+}

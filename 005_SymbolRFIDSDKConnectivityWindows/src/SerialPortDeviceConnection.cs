@@ -1,0 +1,384 @@
+/*
+ * Wraps a System.IO.Ports SerialPort named by the reader's PortNumber and delivers the reader's
+ * text replies through a blocking queue. The constructor creates the port with default line
+ * settings and subscribes DataReceivedEventHandler, which SerialPort invokes on its own thread
+ * whenever bytes arrive. That handler drains the port until the collected text ends with "\r\n" or
+ * 100 consecutive empty reads pass, then queues any non-blank text. Connect and Disconnect open
+ * and close the port and throw when it is already in the requested state. SendMessage writes the
+ * string unchanged, and GetNextResponse blocks until a reply is queued. Dispose disconnects and
+ * then releases the queue.
+ */
+namespace Symbol.RFID.SDK.Connectivity.Windows
+{
+    using Symbol.RFID.SDK.Domain.Reader;
+    using Symbol.RFID.SDK.Domain.Reader.Infrastructure;
+    using Symbol.RFID.SDK.Logger;
+    using System;
+    using System.Collections.Concurrent;
+    using System.IO.Ports;
+
+    /// <summary>
+    /// IRemoteDeviceConnection implementation to reprsent Serial Port for Desktop
+    /// This would be mainly used for desktop implementation, where System.Device.Net is not supported
+    /// </summary>
+    public class SerialPortDeviceConnection : IRemoteDeviceConnection
+    {
+        /// <summary>
+        /// The disposed
+        /// </summary>
+        private bool disposed;
+
+        /// <summary>
+        /// The serial data access synchronize root
+        /// </summary>
+        private object serialDataAccessSyncRoot;
+
+        /// <summary>
+        /// The port
+        /// </summary>
+        private SerialPort port;
+
+        /// <summary>
+        /// The serial data
+        /// </summary>
+        private BlockingCollection<String> serialMessageQ;
+
+        /// <summary>
+        /// The reader response format validator
+        /// </summary>
+        private ReaderResponseFormatValidator readerResponseFormatValidator;
+
+        /// <summary>
+        /// The response line delimitter.
+        /// It is very important to put "\r\n" instead of Environment.NewLine.
+        /// If NewLine is used then it fails in Windows & Mac systems
+        /// </summary>
+        private const string responseLineDelimitter = "\r\n";
+
+        /// <summary>
+        /// The response delimitter.
+        /// It is very important to put "\r\n\r\n" instead of Environment.NewLine + Environment.NewLine.
+        /// If NewLine is used combined that fails in Windows & Mac systems
+        /// </summary>
+        private const string responseDelimitter = "\r\n\r\n";
+
+        /// <summary>
+        /// Gets the information indicating if the port is accessible.
+        /// </summary>
+        private bool IsPortAccessible
+        {
+            // True only while a port object exists and has been opened and not yet closed.
+            get { return this.port != null && this.port.IsOpen; }
+        }
+
+        /// <summary>
+        /// Set a value indicating wether the connection has been esatblish or not.
+        /// </summary>
+        public bool IsConnected
+        {
+            // Connection state here means the serial port is open; nothing checks whether a reader
+            // actually answers.
+            get { return this.IsPortAccessible; }
+        }
+
+        /// <summary>
+        /// Gets a value indicating if the return message queue is completed.
+        /// This is being used to by the RfidResponseContext to understand if the message queue has been completed.
+        /// This knowledge will help the client to act accordingly.
+        /// </summary>
+        public Boolean IsMessageQueueCompleted
+        {
+            // Mirrors BlockingCollection.IsCompleted, which is true only once adding has been
+            // marked complete and every queued item has been taken.
+            get { return this.serialMessageQ.IsCompleted; }
+        }
+
+        /// <summary>
+        /// Gets the approximate count of the data queue to let the users know
+        /// how many messages are pending to be read.
+        /// </summary>
+        public int PendingDataQueueCount
+        {
+            // Number of replies queued by DataReceivedEventHandler and not yet taken.
+            get { return this.serialMessageQ.Count; }
+        }
+
+        /// <summary>
+        /// Get the CurrentReaderResponseFormatValidator
+        /// </summary>
+        public ReaderResponseFormatValidator CurrentReaderResponseFormatValidator
+        {
+            get { return this.readerResponseFormatValidator; }
+        }
+
+        /// <summary>
+        /// The error message connection exists
+        /// </summary>
+        private string errorMessage_ConnectionExists = "Connection already exists!";
+
+        /// <summary>
+        /// The error message device not connected
+        /// </summary>
+        private string errorMessage_DeviceNotConnected = "Device not connected";
+
+        /// <summary>
+        /// The error message message null or empty
+        /// </summary>
+        private string errorMessage_MessageNullOrEmpty = "Message is null or empty";
+
+        /// <summary>
+        /// The error message i rfid reader information null
+        /// </summary>
+        private string errorMessage_IRfidReaderInfoNull = "IRfidReaderInfo is null";
+
+        /// <summary>
+        /// The error message com port number null or empty
+        /// </summary>
+        private string errorMessage_ComPortNumberNullOrEmpty = "ComPort Number is null or empty";
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="SerialPortDeviceConnection"/> class.
+        /// </summary>
+        /// <param name="readerInfo">The reader information.</param>
+        /// <exception cref="ArgumentException">
+        /// IRfidReaderInfo is null - readerInfo
+        /// or
+        /// ComPort Number is null or empty - PortNumber
+        /// </exception>
+        public SerialPortDeviceConnection(IRfidReaderInfo readerInfo)
+        {
+            // A null reader info is reported as ArgumentException rather than
+            // ArgumentNullException.
+            if (readerInfo == null)
+            {
+                throw new ArgumentException(this.errorMessage_IRfidReaderInfoNull);
+            }
+
+            // Only emptiness is checked; whether a port with this name exists is not known until
+            // Connect calls Open.
+            if (String.IsNullOrEmpty(readerInfo.PortNumber))
+            {
+                throw new ArgumentException(this.errorMessage_ComPortNumberNullOrEmpty, readerInfo.PortNumber);
+            }
+
+            // SerialPort(string) uses the default settings of 9600 baud, 8 data bits, no parity
+            // and one stop bit.
+            this.port = new SerialPort(readerInfo.PortNumber);
+            // Subscribed once here rather than in Connect, so reopening the same instance never
+            // adds a second handler.
+            this.port.DataReceived += new SerialDataReceivedEventHandler(this.DataReceivedEventHandler);
+
+            this.serialDataAccessSyncRoot = new Object();
+            // Lives as long as the object, so replies queued before a Disconnect can still be
+            // taken after a later Connect.
+            this.serialMessageQ = new BlockingCollection<string>();
+        }
+
+        /// <summary>
+        /// Open the Serial Port
+        /// </summary>
+        /// <exception cref="InvalidOperationException">Connection already exists!</exception>
+        public void Connect()
+        {
+            Log.WriteLine("cnn", "device", "SerialPortDeviceConnection");
+            // Calling Connect on an already open port throws instead of reopening it.
+            if (this.port.IsOpen)
+            {
+                throw new InvalidOperationException(this.errorMessage_ConnectionExists);
+            }
+
+            // Open throws if the port is missing or held by another process; the log line below is
+            // then skipped.
+            this.port.Open();
+            Log.WriteLine("cnn", "device", "port opened");
+        }
+
+        /// <summary>
+        /// Close the Serial Port
+        /// </summary>
+        /// <exception cref="InvalidOperationException">Device not connected</exception>
+        public void Disconnect()
+        {
+            // Calling Disconnect on a port that is not open throws InvalidOperationException
+            // instead of doing nothing.
+            if (this.IsPortAccessible)
+            {
+                this.port.Close();
+            }
+            else
+            {
+                throw new InvalidOperationException(this.errorMessage_DeviceNotConnected);
+            }
+
+            Log.WriteLine("cnn", "device", "port closed");
+        }
+
+        /// <summary>
+        /// Sends the message.
+        /// </summary>
+        /// <param name="message">The message.</param>
+        /// <exception cref="ArgumentNullException">Message is null or empty</exception>
+        /// <exception cref="InvalidOperationException">Device not connected</exception>
+        public void SendMessage(String message)
+        {
+            // Null and empty strings both raise ArgumentNullException.
+            if (String.IsNullOrEmpty(message))
+            {
+                throw new ArgumentNullException(this.errorMessage_MessageNullOrEmpty);
+            }
+
+            // The send is refused before Connect or after Disconnect instead of failing inside
+            // SerialPort.
+            if (!this.IsPortAccessible)
+            {
+                throw new InvalidOperationException(this.errorMessage_DeviceNotConnected);
+            }
+
+            Log.WriteLine("cnn", "command", message);
+            // Write(string) encodes with the port's Encoding, which is ASCII by default, and
+            // appends no line ending.
+            this.port.Write(message);
+        }
+
+        /// <summary>
+        /// Sets the remote response format validator.
+        /// </summary>
+        /// <param name="responseFormatValidator">The reader response format validator.</param>
+        public void SetRemoteResponseFormatValidator(ReaderResponseFormatValidator responseFormatValidator)
+        {
+            this.readerResponseFormatValidator = responseFormatValidator;
+        }
+
+        /// <summary>
+        /// Takes the next complete response from the queue, waiting until one is available.
+        /// </summary>
+        /// <returns>The next response received from the device.</returns>
+        public string GetNextResponse()
+        {
+            // Take blocks with no timeout while the queue is empty and returns replies in the
+            // order the handler added them.
+            return this.serialMessageQ.Take();
+        }
+
+        /// <summary>
+        /// Reads from port.
+        /// There could be possibilities of a parsing error.
+        /// For the parsing errors, the protocol client needs to take care of it.
+        /// </summary>
+        /// <param name="sender">The sender.</param>
+        /// <param name="e">The event parameter to avoid the null.</param>
+        /// <remarks>
+        /// This is the internal management of event, hence leaving it as void
+        /// </remarks>
+        private void DataReceivedEventHandler(object sender, SerialDataReceivedEventArgs e)
+        {
+            // Counts consecutive ReadExisting calls that returned nothing; any data resets it, so
+            // only an unbroken run of empty reads ends the loop.
+            int emptyReads = 0;
+            // Local to one event invocation; text arriving after this invocation returns starts a
+            // new message in the next event.
+            string responseMessage = String.Empty;
+            while (this.IsPortAccessible)
+            {
+                // ReadExisting returns whatever is buffered at this moment without waiting, so
+                // empty reads follow one another with no delay between them.
+                var serialData = this.port.ReadExisting();
+                Log.WriteLine("cnn", "data read", serialData);
+                if (!String.IsNullOrEmpty(serialData))
+                {
+                    responseMessage += serialData;
+                    emptyReads = 0;
+                    // Equivalent to ending in "\r\n", because "\r\n\r\n" also ends in "\r\n";
+                    // several lines that arrive together are queued as one entry.
+                    if (responseMessage.EndsWith(responseDelimitter) || responseMessage.EndsWith(responseLineDelimitter))
+                    {
+                        // Stops at the first delimiter seen at the end of the collected text;
+                        // bytes that arrive later are read by the next DataReceived event.
+                        break;
+                    }
+                }
+                else
+                {
+                    emptyReads++;
+                }
+
+                // For example, if the reader sends "OK" and then pauses, "OK" is queued without a
+                // line ending after the 100th empty read in a row, and the rest arrives as a
+                // separate message.
+                if (emptyReads >= 100)
+                {
+                    Log.WriteLine("cnn", "port read", "Quitting empty reads: " + serialData);
+                    break;
+                }
+            }
+
+            // Blank or whitespace-only text, such as a lone "\r\n", is dropped instead of queued.
+            if (!string.IsNullOrEmpty(responseMessage.Trim()))
+            {
+                Log.WriteLine("cnn", "response", responseMessage);
+                // Queued on the SerialPort event thread; GetNextResponse takes it on the caller's
+                // thread.
+                this.serialMessageQ.Add(responseMessage);
+            }
+        }
+
+        /// <summary>
+        /// Dispose the object first and than suppress the finalizer so that finalizers can run
+        /// https://docs.microsoft.com/en-us/dotnet/standard/garbage-collection/implementing-dispose
+        /// </summary>
+        public void Dispose()
+        {
+            // Runs the full cleanup and then suppresses the finalizer, so the finalizer pass does
+            // not run afterwards.
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Disconnects and releases the message queue when called from Dispose().
+        /// </summary>
+        /// <param name="disposing">true when called from Dispose(), false when called from the finalizer.</param>
+        /// <remarks>
+        /// https://docs.microsoft.com/en-us/dotnet/standard/garbage-collection/implementing-dispose
+        /// </remarks>
+        private void Dispose(bool disposing)
+        {
+            // Cleanup
+            if (!this.disposed & disposing)
+            {
+                // Call the disconnect Directly instead of invoking the IRfidDevice.Disconect()
+                // DNRFID-11041, 
+                this.Disconnect();
+
+                // Null out the readerResponseFormatValidator;
+                this.readerResponseFormatValidator = null;
+                try
+                {
+                    // Failures while releasing the queue are swallowed, so the disposed flag is
+                    // still set below.
+                    this.serialMessageQ.Dispose();
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            // Set on both paths; it only prevents a second cleanup and is not read by
+            // IsPortAccessible.
+            this.disposed = true;
+        }
+
+        /// <summary>
+        /// SerialPortDeviceConnection destructor
+        /// Will be called by the Garbagecollector.
+        /// Here calls Dispose() method but passes false to eliminate double dispose calls.
+        /// https://docs.microsoft.com/en-us/dotnet/standard/garbage-collection/implementing-dispose
+        /// </summary>
+        ~SerialPortDeviceConnection()
+        {
+            // Passing false skips Disconnect and the queue release, so the finalizer only sets the
+            // flag.
+            this.Dispose(false);
+        }
+    }
+}
