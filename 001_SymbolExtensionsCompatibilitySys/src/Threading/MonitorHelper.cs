@@ -23,15 +23,16 @@ namespace Symbol.Extensions.Compatibility.System.Threading
 
                 // The test runs on another thread because monitors are reentrant: TryEnter would
                 // succeed on a thread that already owns the lock. When the test does get the lock,
-                // it releases it at once.
-                Task task = Task.Run(() =>
+                // it releases it at once. LongRunning gives the test its own thread, so Wait
+                // cannot run it inline on the calling thread.
+                Task task = Task.Factory.StartNew(() =>
                 {
                     isAlreadyEntered = !Monitor.TryEnter(synRoot);
                     if (!isAlreadyEntered)
                     {
                         Monitor.Exit(synRoot);
                     }
-                });
+                }, TaskCreationOptions.LongRunning);
                 task.Wait();
 
                 return isAlreadyEntered;
