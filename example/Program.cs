@@ -3,22 +3,65 @@
  * adds one command; no or an unknown command prints the usage line.
  */
 using System;
+using System.Collections.Generic;
+using Symbol.RFID.SDK.Connectivity.Windows;
+using Symbol.RFID.SDK.Domain.Reader;
+using Symbol.RFID.SDK.Domain.Reader.Infrastructure;
+using Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management;
 
 namespace Example
 {
     public static class Program
     {
-        private const string Usage = "usage: Example.exe <command> [arguments]";
+        private const string Usage = "usage: Example.exe list ip [connected|unconnected|all]"
+            + " | send ip <address> <port> <message>";
 
         public static int Main(string[] args)
         {
-            string command = args.Length > 0 ? args[0] : string.Empty;
+            string command = args.Length > 1 ? args[0] + " " + args[1] : string.Empty;
             switch (command)
             {
-                default:
-                    Console.WriteLine(Usage);
-                    return 1;
+                case "list ip":
+                    return List(new IPReaderManagement(), args);
+                case "send ip":
+                    if (args.Length < 5) break;
+                    return Send(new IPSocketDeviceConnection(new ReaderInfo("ip", args[2], args[3], ReaderStatus.Available)), args[4]);
             }
+            Console.WriteLine(Usage);
+            return 1;
+        }
+
+        private static int List(IRemoteReaderManagement management, string[] args)
+        {
+            var option = ReaderSearchOptions.All;
+            if (args.Length > 2 && !Enum.TryParse(args[2], true, out option))
+            {
+                Console.WriteLine(Usage);
+                return 1;
+            }
+            List<IRfidReaderInfo> readers = management.GetReaders(option);
+            Console.WriteLine(readers.Count + " reader(s)");
+            foreach (IRfidReaderInfo reader in readers)
+            {
+                Print(reader);
+            }
+            return 0;
+        }
+
+        private static void Print(IRfidReaderInfo reader)
+        {
+            Console.WriteLine(reader.Name + " " + reader.ID + " " + reader.PortNumber + " " + reader.Status + " " + reader.CommunicationMode);
+        }
+
+        private static int Send(IRemoteDeviceConnection connection, string message)
+        {
+            using (connection)
+            {
+                connection.Connect();
+                connection.SendMessage(message + "\r\n");
+                Console.Write(connection.GetNextResponse());
+            }
+            return 0;
         }
     }
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
 {
-    internal class IPReaderManagement : IRemoteReaderManagement
+    public class IPReaderManagement : IRemoteReaderManagement
     {
         public List<IRfidReaderInfo> GetReaders(ReaderSearchOptions option)
         {

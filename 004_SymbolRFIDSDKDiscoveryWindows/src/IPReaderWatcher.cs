@@ -10,7 +10,7 @@ using Symbol.RFID.SDK.Domain.Reader;
 
 namespace Symbol.RFID.SDK.Discovery.Windows
 {
-    internal class IPReaderWatcher : IRemoteReaderWatcher
+    public class IPReaderWatcher : IRemoteReaderWatcher
     {
         public event EventHandler<ReaderStatusChangedEventArgs> ReaderAppeared;
         public event EventHandler<ReaderStatusChangedEventArgs> ReaderDisappeared;

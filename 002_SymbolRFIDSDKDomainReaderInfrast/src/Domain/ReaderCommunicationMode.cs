@@ -1,0 +1,9 @@
+namespace Symbol.RFID.SDK.Domain.Reader
+{
+    public enum ReaderCommunicationMode
+    {
+        BLUETOOTH,
+        USB,
+        RNDIS
+    }
+}
