@@ -4,23 +4,29 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using Reader.Helper;
 using Symbol.RFID.SDK.Connectivity.Windows;
 using Symbol.RFID.SDK.Domain.Reader;
 using Symbol.RFID.SDK.Domain.Reader.Infrastructure;
 using Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management;
+using Symbol.RFID1;
 
 namespace Example
 {
     public static class Program
     {
         private const string Usage = "usage: Example.exe list ip [connected|unconnected|all]"
-            + " | send ip <address> <port> <message>";
+            + " | send ip <address> <port> <message> | client <host> <port> <seconds>";
 
         public static int Main(string[] args)
         {
             string command = args.Length > 1 ? args[0] + " " + args[1] : string.Empty;
-            switch (command)
+            int seconds = 0;
+            switch (args.Length == 4 && int.TryParse(args[3], out seconds) ? args[0] : command)
             {
+                case "client":
+                    return Client(args[1], int.Parse(args[2]), seconds);
                 case "list ip":
                     return List(new IPReaderManagement(), args);
                 case "send ip":
@@ -51,6 +57,25 @@ namespace Example
         private static void Print(IRfidReaderInfo reader)
         {
             Console.WriteLine(reader.Name + " " + reader.ID + " " + reader.PortNumber + " " + reader.Status + " " + reader.CommunicationMode);
+        }
+
+        private static int Client(string host, int port, int seconds)
+        {
+            var client = new ReaderClient(host, port);
+            var heartBeat = new HeartBeatManage<HeartBeat>().InitHearBeat(2, 3);
+            client.MyEvOnDataRead += (sender, data) => { heartBeat.UpdateOneHeat(); Console.WriteLine("data " + data); };
+            client.Connect();
+            Console.WriteLine("Connected " + client.Connected);
+            heartBeat.InitTimerEvent(() => client.Send("HEARTBEAT\r\n"), () =>
+            {
+                heartBeat.StopTimer();
+                Console.WriteLine("connection lost, still connected: " + client.IsConnected());
+            }).StartTimer();
+            Thread.Sleep(seconds * 1000);
+            heartBeat.Dispose();
+            client.QuitConnection();
+            Console.WriteLine("Connected " + client.Connected);
+            return 0;
         }
 
         private static int Send(IRemoteDeviceConnection connection, string message)

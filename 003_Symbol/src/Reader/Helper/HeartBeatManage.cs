@@ -5,7 +5,7 @@ namespace Reader.Helper
     /// <summary>
     /// 管理计时器时间，发送心跳事件和检查心跳事件，和丢失连接事件。
     /// </summary>
-    internal class HeartBeatManage<T> : IDisposable where T : HeartBeat, new()
+    public class HeartBeatManage<T> : IDisposable where T : HeartBeat, new()
     {
         /// <summary>
         /// Serialises sending, checking and heart updates. Monitor locks are re-entrant, so the

@@ -11,7 +11,7 @@ namespace Symbol.RFID1
     /// TCP client that polls its socket on a background thread and raises MyEvOnDataRead with hex
     /// text of what arrives.
     /// </summary>
-    internal class ReaderClient
+    public class ReaderClient
     {
         int _ServerPort;
         private Thread _ThdReceive = null;
@@ -238,7 +238,7 @@ namespace Symbol.RFID1
         }
         public bool IsConnected()
         {
-            return true;
+            return Connected;
         }
     }
 }
