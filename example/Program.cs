@@ -17,7 +17,8 @@ namespace Example
     public static class Program
     {
         private const string Usage = "usage: Example.exe list ip [connected|unconnected|all]"
-            + " | send ip <address> <port> <message> | client <host> <port> <seconds>";
+            + " | send ip <address> <port> <message> | client <host> <port> <seconds>"
+            + " | highway <host> <port> <seconds>";
 
         public static int Main(string[] args)
         {
@@ -25,6 +26,8 @@ namespace Example
             int seconds = 0;
             switch (args.Length == 4 && int.TryParse(args[3], out seconds) ? args[0] : command)
             {
+                case "highway":
+                    return HighWay(args[1], int.Parse(args[2]), seconds);
                 case "client":
                     return Client(args[1], int.Parse(args[2]), seconds);
                 case "list ip":
@@ -57,6 +60,18 @@ namespace Example
         private static void Print(IRfidReaderInfo reader)
         {
             Console.WriteLine(reader.Name + " " + reader.ID + " " + reader.PortNumber + " " + reader.Status + " " + reader.CommunicationMode);
+        }
+
+        private static int HighWay(string host, int port, int seconds)
+        {
+            var reader = new ReaderHighWay(new Config { HostName = host, Port = port, Power = 30 });
+            reader.Events.ReadNotify += (sender, tag) => { Console.WriteLine("tag " + tag.EPC); return true; };
+            reader.Events.StatusNotify += (sender, tag) => Console.WriteLine("status notice");
+            Console.WriteLine("Connect " + reader.Connect());
+            Thread.Sleep(seconds * 1000);
+            Console.WriteLine("Connected " + reader.Connected);
+            reader.Disconnect();
+            return 0;
         }
 
         private static int Client(string host, int port, int seconds)

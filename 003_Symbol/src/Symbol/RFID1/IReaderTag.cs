@@ -1,0 +1,7 @@
+namespace Symbol.RFID1
+{
+    public interface IReaderTag
+    {
+        string EPC { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Symbol.RFID1
+{
+    public enum ReaderType
+    {
+        HighWay
+    }
+}
