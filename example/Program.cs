@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Reader.Helper;
 using Symbol.RFID.SDK.Connectivity.Windows;
+using Symbol.RFID.SDK.Discovery.Windows;
 using Symbol.RFID.SDK.Domain.Reader;
 using Symbol.RFID.SDK.Domain.Reader.Infrastructure;
 using Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management;
@@ -16,7 +17,8 @@ namespace Example
 {
     public static class Program
     {
-        private const string Usage = "usage: Example.exe list ip [connected|unconnected|all]"
+        private const string Usage = "usage: Example.exe list ip|usb [connected|unconnected|all]"
+            + " | watch usb <seconds>"
             + " | send ip <address> <port> <message> | client <host> <port> <seconds>"
             + " | highway <host> <port> <seconds>";
 
@@ -32,6 +34,11 @@ namespace Example
                     return Client(args[1], int.Parse(args[2]), seconds);
                 case "list ip":
                     return List(new IPReaderManagement(), args);
+                case "list usb":
+                    return List(new UsbReaderManagement(), args);
+                case "watch usb":
+                    if (args.Length < 3 || !int.TryParse(args[2], out seconds)) break;
+                    return Watch(new UsbReaderWatcher().GetInstance(), seconds);
                 case "send ip":
                     if (args.Length < 5) break;
                     return Send(new IPSocketDeviceConnection(new ReaderInfo("ip", args[2], args[3], ReaderStatus.Available)), args[4]);
@@ -54,6 +61,17 @@ namespace Example
             {
                 Print(reader);
             }
+            return 0;
+        }
+
+        private static int Watch(IRemoteReaderWatcher watcher, int seconds)
+        {
+            watcher.ReaderAppeared += (sender, e) => Print(e.ReaderInfo);
+            watcher.ReaderDisappeared += (sender, e) => Print(e.ReaderInfo);
+            watcher.ReaderConnected += (sender, e) => Print(e.ReaderInfo);
+            watcher.ReaderDisconnected += (sender, e) => Print(e.ReaderInfo);
+            Thread.Sleep(seconds * 1000);
+            watcher.Dispose();
             return 0;
         }
 

@@ -11,7 +11,7 @@ using Symbol.RFID.SDK.USB;
 
 namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
 {
-    internal class UsbReaderManagement : IRemoteReaderManagement
+    public class UsbReaderManagement : IRemoteReaderManagement
     {
         private const string DEVICE_NAME_PREFIX = "USB";
         public List<IRfidReaderInfo> GetReaders(ReaderSearchOptions option)

@@ -19,7 +19,7 @@ using System.Threading.Tasks;
 
 namespace Symbol.RFID.SDK.Discovery.Windows
 {
-    internal class UsbReaderWatcher : IRemoteReaderWatcher
+    public class UsbReaderWatcher : IRemoteReaderWatcher
     {
         public event EventHandler<ReaderStatusChangedEventArgs> ReaderAppeared;
         public event EventHandler<ReaderStatusChangedEventArgs> ReaderDisappeared;
@@ -165,7 +165,7 @@ namespace Symbol.RFID.SDK.Discovery.Windows
 
         public void Dispose()
         {
-            
+            Dispose(true);
         }
 
         /// <summary>
