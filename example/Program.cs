@@ -17,9 +17,9 @@ namespace Example
 {
     public static class Program
     {
-        private const string Usage = "usage: Example.exe list ip|usb [connected|unconnected|all]"
-            + " | watch usb <seconds>"
-            + " | send ip <address> <port> <message> | client <host> <port> <seconds>"
+        private const string Usage = "usage: Example.exe list ip|usb|bluetooth [connected|unconnected|all]"
+            + " | watch usb|bluetooth <seconds>"
+            + " | send ip <address> <port> <message> | send bluetooth <address> <message> | client <host> <port> <seconds>"
             + " | highway <host> <port> <seconds>";
 
         public static int Main(string[] args)
@@ -36,12 +36,20 @@ namespace Example
                     return List(new IPReaderManagement(), args);
                 case "list usb":
                     return List(new UsbReaderManagement(), args);
+                case "list bluetooth":
+                    return List(new RemoteReaderManagement(), args);
                 case "watch usb":
                     if (args.Length < 3 || !int.TryParse(args[2], out seconds)) break;
                     return Watch(new UsbReaderWatcher().GetInstance(), seconds);
+                case "watch bluetooth":
+                    if (args.Length < 3 || !int.TryParse(args[2], out seconds)) break;
+                    return Watch(new ReaderWatcher().GetInstance(), seconds);
                 case "send ip":
                     if (args.Length < 5) break;
                     return Send(new IPSocketDeviceConnection(new ReaderInfo("ip", args[2], args[3], ReaderStatus.Available)), args[4]);
+                case "send bluetooth":
+                    if (args.Length < 4) break;
+                    return Send(new SocketDeviceConnection(new ReaderInfo("bluetooth", args[2], "COM0", ReaderStatus.Available)), args[3]);
             }
             Console.WriteLine(Usage);
             return 1;

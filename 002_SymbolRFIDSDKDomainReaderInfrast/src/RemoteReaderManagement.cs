@@ -184,8 +184,9 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
                         if (registryKey != null)
                         {
                             // Each ServicesFor subkey is searched for the service GUID and port
-                            // instance taken from the device ID.
-                            foreach (string entryName in registryKey.GetSubKeyNames().Where(o => o.StartsWith("ServicesFor")).ToList())
+                            // instance taken from the device ID. Key names are matched without
+                            // regard to case, as the registry does; Mono lists them in lower case.
+                            foreach (string entryName in registryKey.GetSubKeyNames().Where(o => o.StartsWith("ServicesFor", StringComparison.OrdinalIgnoreCase)).ToList())
                             {
                                 RegistryKey serviceGuidStorageKey = registryKey.OpenSubKey(entryName);
                                 // The GUID, braces included, runs from the first '{' to the first
