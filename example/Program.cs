@@ -26,7 +26,8 @@ namespace Example
         {
             string command = args.Length > 1 ? args[0] + " " + args[1] : string.Empty;
             int seconds = 0;
-            switch (args.Length == 4 && int.TryParse(args[3], out seconds) ? args[0] : command)
+            bool timed = args.Length == 4 && int.TryParse(args[3], out seconds);
+            switch (timed && (args[0] == "highway" || args[0] == "client") ? args[0] : command)
             {
                 case "highway":
                     return HighWay(args[1], int.Parse(args[2]), seconds);

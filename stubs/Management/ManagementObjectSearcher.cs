@@ -29,7 +29,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> objects;
 
@@ -41,10 +41,6 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
-        }
-
-        public void Dispose()
-        {
         }
     }
 
