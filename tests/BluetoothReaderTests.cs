@@ -43,13 +43,16 @@ namespace Symbol.RFID.SDK.Tests
         {
             Radio("0123456789AB\tRFD8500 1\tAuthenticated,Remembered,Connected",
                 "A1B2C3D4E5F6\tRFD8500 2\tAuthenticated,Remembered",
+                "0A0B0C0D0E0F\tRFD8500 3\tAuthenticated,Remembered",
                 "00A0C6112233\tHeadset\tAuthenticated,Connected");
             string instance = @"BTHENUM\" + SerialPort + @"_LOCALMFG&0002\7&1A2B&0&";
             File.WriteAllLines(wmiFile, new[] {
                 "PNPDeviceID\tCaption\tName\tConfigManagerErrorCode",
                 instance + "A1B2C3D4E5F6_C00000000\tStandard Serial over Bluetooth link (COM4)\tStandard Serial over Bluetooth link (COM4)\t22",
-                instance + "0123456789AB_C00000000\tStandard Serial over Bluetooth link (COM5)\tStandard Serial over Bluetooth link (COM5)\t0" });
+                instance + "0123456789AB_C00000000\tStandard Serial over Bluetooth link (COM5)\tStandard Serial over Bluetooth link (COM5)\t0",
+                instance + "0A0B0C0D0E0F_C00000000\tStandard Serial over Bluetooth link (COM6)\tStandard Serial over Bluetooth link (COM6)\t0" });
             string deviceKey = DevicesKey + 0x0123456789ABL.ToString("x12");
+            Registry.LocalMachine.CreateSubKey(DevicesKey + @"0a0b0c0d0e0f\ServicesFor0001").Close();
             using (RegistryKey port = Registry.LocalMachine.CreateSubKey(deviceKey + @"\ServicesFor0001\" + SerialPort + @"\C00000000"))
             {
                 port.SetValue("PriLangServiceName", Encoding.UTF8.GetBytes("RFID Serial Port\0"), RegistryValueKind.Binary);
@@ -60,13 +63,13 @@ namespace Symbol.RFID.SDK.Tests
                 IRfidReaderInfo connected = Assert.Single(management.GetReaders(ReaderSearchOptions.Connected));
                 Assert.Equal(new object[] { "RFD8500 1", "0123456789AB", "COM5", ReaderStatus.Connected },
                     new object[] { connected.Name, connected.ID, connected.PortNumber, connected.Status });
-                IRfidReaderInfo unconnected = Assert.Single(management.GetReaders(ReaderSearchOptions.Unconnected));
-                Assert.Equal(new object[] { "A1B2C3D4E5F6", "COM0", ReaderStatus.Available },
-                    new object[] { unconnected.ID, unconnected.PortNumber, unconnected.Status });
+                Assert.Equal(new[] { "A1B2C3D4E5F6 COM0 Available", "0A0B0C0D0E0F COM0 Available" },
+                    management.GetReaders(ReaderSearchOptions.Unconnected).Select(o => o.ID + " " + o.PortNumber + " " + o.Status));
             }
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(deviceKey);
+                Registry.LocalMachine.DeleteSubKeyTree(DevicesKey + "0a0b0c0d0e0f");
             }
         }
 
@@ -79,6 +82,7 @@ namespace Symbol.RFID.SDK.Tests
             var events = new BlockingCollection<string>();
             watcher.ReaderAppeared += (sender, e) => events.Add("appeared " + e.ReaderInfo.ID + " " + e.ReaderInfo.Status);
             watcher.ReaderConnected += (sender, e) => events.Add("connected " + e.ReaderInfo.ID + " " + e.ReaderInfo.Status);
+            watcher.ReaderDisappeared += (sender, e) => events.Add("gone " + e.ReaderInfo.ID);
             string seen;
 
             Radio("00A0C6112233\tHeadset\tConnected", "0123456789AB\tRFD8500 1\tConnected");
@@ -90,6 +94,9 @@ namespace Symbol.RFID.SDK.Tests
             Assert.True(events.TryTake(out seen, 5000));
             Assert.Equal("connected 0123456789AB CONNECTED", seen);
             watcher.Dispose();
+            IRemoteReaderWatcher next = new ReaderWatcher().GetInstance();
+            Assert.NotSame(watcher, next);
+            next.Dispose();
         }
 
         [Fact]
@@ -108,6 +115,9 @@ namespace Symbol.RFID.SDK.Tests
                 Assert.Equal("hello", reader.ReadLine());
                 peer.GetStream().Write(Encoding.UTF8.GetBytes("OK\r\n"), 0, 4);
                 Assert.Equal("OK\r\n", connection.GetNextResponse());
+                peer.Client.Shutdown(SocketShutdown.Send);
+                for (int i = 0; i < 100 && !connection.IsMessageQueueCompleted; i++) System.Threading.Thread.Sleep(50);
+                Assert.True(connection.IsMessageQueueCompleted);
                 connection.Disconnect();
                 Assert.Null(reader.ReadLine());
             }

@@ -22,6 +22,8 @@ namespace Symbol.RFID.SDK.Tests
         {
             Assert.Equal("string,int", ((Pair)ActivatorHelper.CreateInstance(typeof(Pair), "a", 5)).Kind);
             Assert.Throws<MissingMethodException>(() => ActivatorHelper.CreateInstance(typeof(Pair), 1.5));
+            Assert.Equal("int,string", ((Pair)ActivatorHelper.CreateInstance(typeof(Pair), 5, null)).Kind);
+            Assert.Throws<MissingMethodException>(() => ActivatorHelper.CreateInstance(typeof(Pair), null, null, null));
         }
 
         [Fact]

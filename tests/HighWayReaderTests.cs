@@ -82,6 +82,8 @@ namespace Symbol.RFID.SDK.Tests
                 Assert.True(fake.ReadUntil("GPO 2 0 200"));
                 Assert.InRange(pulse.ElapsedMilliseconds, 1500, 4000);
                 Assert.True(highWay.Connected);
+                Thread.Sleep(5500);
+                Assert.False(highWay.Connected);
 
                 highWay.Disconnect();
                 Assert.True(fake.ReadUntil("STOP"));
@@ -97,22 +99,34 @@ namespace Symbol.RFID.SDK.Tests
                 ReaderHighWay highWay = fake.Connect();
                 int reads = 0;
                 var statuses = new BlockingCollection<IReaderTag>();
-                highWay.Events.ReadNotify += (sender, tag) => { Interlocked.Increment(ref reads); return false; };
+                highWay.Events.ReadNotify += (sender, tag) => { Interlocked.Increment(ref reads); if (tag.EPC == "BAD") throw new InvalidOperationException(); return false; };
                 highWay.Events.StatusNotify += (sender, tag) => statuses.Add(tag);
                 Assert.True(fake.ReadUntil("START"));
 
+                fake.Send("EPC BAD");
+                Thread.Sleep(300);
                 fake.Send("EPC E2005678");
                 fake.Send("GPI 1");
                 fake.Send("GPI 0");
                 IReaderTag status;
                 Assert.True(statuses.TryTake(out status, 6000));
                 Assert.False(statuses.TryTake(out status, 3000));
-                Assert.Equal(1, reads);
+                Assert.Equal(2, reads);
 
                 highWay.Disconnect();
                 fake.ReadUntil("no more lines");
                 Assert.DoesNotContain(fake.Received, line => line.StartsWith("GPO"));
             }
+        }
+
+        [Fact]
+        public void ConnectFailsWhenTheReaderCannotBeReached()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Assert.False(new ReaderHighWay(new Config { HostName = "127.0.0.1", Port = port, Power = 30 }).Connect());
         }
 
         [Fact]

@@ -55,14 +55,14 @@ namespace Symbol.RFID.SDK.Tests
                 while (count < received.Length) count += stream.Read(received, count, received.Length - count);
                 Assert.Equal(expected, received);
 
-                foreach (string part in new[] { "A\r\n", "B", "C\r\n" })
+                foreach (string part in new[] { "A\r\n", "\r\n", "B", "C\r\n" })
                 {
                     stream.Write(Encoding.UTF8.GetBytes(part), 0, part.Length);
                     Thread.Sleep(300);
                 }
                 Assert.Equal(2, connection.PendingDataQueueCount);
                 Assert.Equal("A\r\n", connection.GetNextResponse());
-                Assert.Equal("BC\r\n", connection.GetNextResponse());
+                Assert.Equal("\r\nBC\r\n", connection.GetNextResponse());
                 Assert.True(connection.IsConnected);
 
                 connection.Dispose();
@@ -70,6 +70,32 @@ namespace Symbol.RFID.SDK.Tests
                 stream.ReadTimeout = 5000;
                 Assert.Equal(0, stream.Read(received, 0, received.Length));
             }
+            listener.Stop();
+        }
+
+        [Fact]
+        public void TcpLinkEndingCompletesTheQueueAndConnectRenewsIt()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var connection = new IPSocketDeviceConnection(Reader("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString()));
+            foreach (string end in new[] { "close", "reset", "disconnect" })
+            {
+                connection.Connect();
+                using (TcpClient peer = listener.AcceptTcpClient())
+                {
+                    peer.GetStream().Write(Encoding.ASCII.GetBytes("OK\r\n"), 0, 4);
+                    Assert.Equal("OK\r\n", connection.GetNextResponse());
+                    var waiter = System.Threading.Tasks.Task.Run(() => connection.GetNextResponse());
+                    if (end == "reset") peer.Client.LingerState = new LingerOption(true, 0);
+                    if (end == "disconnect") connection.Disconnect();
+                    else peer.Close();
+                    Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => waiter.Wait(5000)).InnerException);
+                    Assert.True(connection.IsMessageQueueCompleted);
+                }
+                connection.Disconnect();
+            }
+            connection.Dispose();
             listener.Stop();
         }
 
@@ -96,6 +122,7 @@ namespace Symbol.RFID.SDK.Tests
                 Assert.Throws<InvalidOperationException>(() => connection.SendMessage("x"));
                 Assert.Throws<InvalidOperationException>(() => connection.Disconnect());
                 Assert.Throws<ArgumentNullException>(() => connection.SendMessage(""));
+                connection.Dispose();
             }
         }
     }

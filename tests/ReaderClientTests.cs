@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -42,8 +43,11 @@ namespace Symbol.RFID.SDK.Tests
                 Assert.True(client.Connected);
                 Assert.Equal("00041D02", ReadText(stream, 8));
 
-                stream.Write(new byte[] { 0xAB, 0x01, 0xFF }, 0, 3);
                 string hex;
+                stream.Write(Enumerable.Repeat((byte)0x11, 14).ToArray(), 0, 14);
+                Assert.True(data.TryTake(out hex, 5000));
+                Assert.Equal(new string('1', 24), hex);
+                stream.Write(new byte[] { 0xAB, 0x01, 0xFF }, 0, 3);
                 Assert.True(data.TryTake(out hex, 5000));
                 Assert.Equal("AB01FF" + new string('0', 18), hex);
 

@@ -66,6 +66,9 @@ namespace Symbol.RFID.SDK.Tests
             watcher.Dispose();
             Attach();
             Assert.False(events.TryTake(out seen, 1000));
+            IRemoteReaderWatcher next = new UsbReaderWatcher().GetInstance();
+            Assert.NotSame(watcher, next);
+            next.Dispose();
         }
     }
 }

@@ -49,11 +49,11 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
         public List<IRfidReaderInfo> GetReaders(ReaderSearchOptions option)
         {   
             List<IRfidReaderInfo> deviceList = new List<IRfidReaderInfo>();
+            // Create RFID client.
+            BluetoothClient BTClient = new BluetoothClient();
             try
             {
             
-                // Create RFID client.
-                BluetoothClient BTClient = new BluetoothClient();
 
                 // Discover bluetooth reader devices.
                 BluetoothDeviceInfo[] devices = BTClient.DiscoverDevices(MAX_DEVICE_COUNT, true, true, false);
@@ -97,8 +97,9 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
             }
             catch(Exception ex)
             {
-                // Any failure from discovery, WMI or the registry reaches the caller, and the
-                // readers collected so far are discarded.
+                // Any failure from discovery, WMI or the registry closes the client and reaches the
+                // caller, and the readers collected so far are discarded.
+                BTClient.Close();
                 throw ex;
             }
 
@@ -196,9 +197,14 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
                                 RegistryKey deviceKey = serviceGuidStorageKey.OpenSubKey(dev2);
 
                                 // The text after the last underscore names the per-port subkey
-                                // that holds PriLangServiceName.
+                                // that holds PriLangServiceName. A ServicesFor key without this
+                                // GUID or port gives no name, and the next one is tried.
                                 string portOrign = deviceId.Substring(deviceId.LastIndexOf("_") + 1);
-                                object nameEntry = deviceKey.OpenSubKey(portOrign).GetValue("PriLangServiceName");
+                                RegistryKey portKey = deviceKey?.OpenSubKey(portOrign);
+                                object nameEntry = portKey?.GetValue("PriLangServiceName");
+                                portKey?.Close();
+                                deviceKey?.Close();
+                                serviceGuidStorageKey.Close();
 
                                 if (nameEntry != null)
                                 {
@@ -221,6 +227,7 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
                                     }
                                 }
                             }
+                            registryKey.Close();
                             // Once a port is found, no further WMI entities are scanned; otherwise
                             // the next entity is tried.
                             if (comPortNumber != DEFAULT_COM_PORT)

@@ -17,10 +17,10 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
         public List<IRfidReaderInfo> GetReaders(ReaderSearchOptions option)
         {
             List<IRfidReaderInfo> deviceList = new List<IRfidReaderInfo>();
+            // Create USB client.
+            UsbDeviceClient USBclient = new UsbDeviceClient();
             try
             {
-                // Create USB client.
-                UsbDeviceClient USBclient = new UsbDeviceClient();
 
                 // Discover usb reader devices.
                 UsbDeviceInfo[] devices = USBclient.DiscoverDevices();
@@ -63,7 +63,8 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
             }
             catch (Exception ex)
             {
-                // Failures reach the caller, and no partial list is returned.
+                // Failures close the client and reach the caller, and no partial list is returned.
+                USBclient.Close();
                 throw ex;
             }
 

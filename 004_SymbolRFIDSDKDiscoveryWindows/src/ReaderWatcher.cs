@@ -5,8 +5,8 @@
  * BluetoothWin32Events.InRange. The subscription handler only filters and enqueues.
  * ProcessBTRadioEvents logs each queued notification, classifies it from the device's
  * Authenticated, Connected and Remembered flags and the gained or lost states, and raises events
- * on the thread pool with "COM0" as the port. Dispose aborts the consumer thread and then disposes
- * the queue.
+ * on the thread pool with "COM0" as the port. Dispose removes the handler, aborts the consumer
+ * thread and then disposes the queue.
  */
 using System;
 using System.Collections.Concurrent;
@@ -53,7 +53,8 @@ namespace Symbol.RFID.SDK.Discovery.Windows
 
         /// <summary>
         /// This uses a double-checked lock. The first caller creates, starts and stores the static
-        /// instance, and every later call, on any object, returns that same instance.
+        /// instance, and every later call, on any object, returns that same instance until it is
+        /// disposed.
         /// </summary>
         public IRemoteReaderWatcher GetInstance()
         {
@@ -129,7 +130,7 @@ namespace Symbol.RFID.SDK.Discovery.Windows
                 }
 
                 // Reader Disappeared
-                if (!e.Device.Authenticated && !e.Device.Remembered)
+                if (!e.Device.Authenticated && !e.Device.Connected && !e.Device.Remembered)
                 {
                     var handler = ReaderDisappeared;
                     if (handler != null)
@@ -187,8 +188,18 @@ namespace Symbol.RFID.SDK.Discovery.Windows
             {
                 if (disposing)
                 {
+                    lock (_syncLock)
+                    {
+                        // The next GetInstance creates and starts a new watcher.
+                        if (_readerWatcher == this)
+                        {
+                            _readerWatcher = null;
+                        }
+                    }
                     try
                     {
+                        // No notification is queued once the handler is removed.
+                        btEvents.InRange -= new EventHandler<BluetoothWin32RadioInRangeEventArgs>(ReaderInRangeHandler);
                         // Abort ends the processor thread even while it is blocked in Take.
                         btRadioEventProcessor.Abort();
                         // The two-second pause gives the aborted thread time to leave the queue

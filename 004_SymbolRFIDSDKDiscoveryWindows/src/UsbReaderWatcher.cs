@@ -169,9 +169,9 @@ namespace Symbol.RFID.SDK.Discovery.Windows
         }
 
         /// <summary>
-        /// Teardown first disposes the USB event source and waits one second so no further
-        /// notifications are added. It then aborts the processor, waits two seconds and disposes
-        /// the queue. Errors are swallowed, and disposedValue makes repeated calls do nothing.
+        /// Teardown first frees the shared instance slot for the next GetInstance, then disposes
+        /// the USB event source and waits one second so no further notifications are added. It
+        /// then aborts the processor, waits two seconds and disposes the queue. Errors are swallowed, and disposedValue makes repeated calls do nothing.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -179,6 +179,14 @@ namespace Symbol.RFID.SDK.Discovery.Windows
             {
                 if (disposing)
                 {
+                    lock (syncLock)
+                    {
+                        // The next GetInstance creates and starts a new watcher.
+                        if (readerWatcher == this)
+                        {
+                            readerWatcher = null;
+                        }
+                    }
                     try
                     {
                         usbDeviceEvent.Dispose();

@@ -5,8 +5,8 @@
  * background thread running ReadStream. That thread appends received text to a buffer and queues
  * the buffer each time it ends with "\r\n", so GetNextResponse blocks until the thread has
  * produced a reply. SendMessage writes UTF-8 bytes straight to the socket. Disconnect stops the
- * reader thread before closing the socket, and Dispose runs Disconnect and then releases the
- * queue.
+ * reader thread before closing the socket and marks the queue complete, as the thread does when
+ * the link ends, and Dispose runs Disconnect and then releases the queue.
  */
 namespace Symbol.RFID.SDK.Connectivity.Windows
 {
@@ -60,8 +60,8 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
         private ReaderResponseFormatValidator readerResponseFormatValidator;
         /// <summary>
         /// Handoff between the reader thread, which calls Add, and callers of GetNextResponse,
-        /// which call Take; created once in the constructor and disposed only by Dispose, so it
-        /// survives Disconnect and Connect cycles.
+        /// which call Take; created in the constructor, marked complete when the link ends and
+        /// renewed with its untaken replies by the next Connect, and disposed only by Dispose.
         /// </summary>
         private BlockingCollection<string> streamMessageQ;
         /// <summary>
@@ -161,6 +161,10 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
         public void Connect()
         {
             Log.WriteLine("cnn", "device", "IPSocketDeviceConnection");
+            if (this.streamMessageQ.IsAddingCompleted)
+            {
+                this.streamMessageQ = new BlockingCollection<String>(new ConcurrentQueue<String>(this.streamMessageQ));
+            }
             this.socketClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             IPEndPoint remoteEndPoint = new IPEndPoint(this.ipAddress, this.portNumber);
             // Blocks until the TCP link is established or throws; on failure no reader thread is
@@ -217,9 +221,12 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             {
                 try
                 {
-                    // Shutdown(Both) ends sending and receiving before Close releases the socket.
-                    // Nulling the field turns IsSocketAccessible false.
-                    this.socketClient.Shutdown(SocketShutdown.Both);
+                    // Shutdown(Both) ends sending and receiving of a connected socket before
+                    // Close releases it. Nulling the field turns IsSocketAccessible false.
+                    if (this.socketClient.Connected)
+                    {
+                        this.socketClient.Shutdown(SocketShutdown.Both);
+                    }
                     this.socketClient.Close();
                     this.socketClient = null;
                 }
@@ -227,6 +234,16 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 {
                     Log.WriteLine("cnn", "Exception", e.Message);
                 }
+            }
+
+            try
+            {
+                // Wakes callers waiting in GetNextResponse once the queued replies are taken.
+                this.streamMessageQ.CompleteAdding();
+            }
+            catch (Exception e)
+            {
+                Log.WriteLine("cnn", "Exception", e.Message);
             }
 
             Log.WriteLine("cnn", "device", "stream closed");
@@ -283,8 +300,8 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                     // A fresh buffer is zero-filled on every pass, which is what makes the NUL
                     // trim below strip the unused tail.
                     byte[] readBuffer = new byte[1024];
-                    // Receive blocks until data arrives. It returns 0 when the peer closes, in
-                    // which case nothing is appended and the loop condition is checked again.
+                    // Receive blocks until data arrives. It returns 0 when the peer closes, which
+                    // ends the loop.
                     if (this.socketClient.Receive(readBuffer) > 0)
                     {
                         // Decodes all 1024 bytes and trims NUL characters from both ends. For
@@ -295,12 +312,12 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                         responseMessage += serialData;
 
                         // Verify if the response received is completely
-                        if ((!string.IsNullOrEmpty(responseMessage.Trim()) && responseMessage.EndsWith(responseDelimitter)) || responseMessage.EndsWith(responseLineDelimitter))
+                        if (!string.IsNullOrEmpty(responseMessage.Trim()) && (responseMessage.EndsWith(responseDelimitter) || responseMessage.EndsWith(responseLineDelimitter)))
                         {
-                            // The condition reduces to EndsWith("\r\n"), because text ending in
-                            // "\r\n\r\n" also ends in "\r\n". For example, "ID:1\r\nID:2" keeps
-                            // waiting, while "ID:1\r\nID:2\r\n" is queued as a single entry
-                            // holding both lines.
+                            // Blank text is never queued, and otherwise the condition reduces to
+                            // EndsWith("\r\n"), because text ending in "\r\n\r\n" also ends in
+                            // "\r\n". For example, "ID:1\r\nID:2" keeps waiting, while
+                            // "ID:1\r\nID:2\r\n" is queued as a single entry holding both lines.
                             Log.WriteLine("cnn", "response", responseMessage);
                             // Add runs on this thread; once Dispose has released the queue it
                             // throws ObjectDisposedException, which the catch below logs.
@@ -308,18 +325,35 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                             responseMessage = String.Empty;
                         }
                     }
+                    else
+                    {
+                        break;
+                    }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    // These two exception types are logged and the loop continues until
-                    // IsSocketAccessible turns false. SocketException, which Receive raises on
-                    // network errors, is not among them and propagates out of ReadStream.
+                    // These exception types are logged and the loop continues until
+                    // IsSocketAccessible turns false, as it does after the network error that
+                    // makes Receive raise SocketException.
                     Log.WriteLine("cnn", "Exception", e.Message);
                 }
                 catch (System.IO.IOException e)
                 {
                     Log.WriteLine("cnn", "Exception", e.Message);
                 }
+                catch (SocketException e)
+                {
+                    Log.WriteLine("cnn", "Exception", e.Message);
+                }
+            }
+
+            try
+            {
+                // No more replies come from this link; a queue that Dispose released needs none.
+                this.streamMessageQ.CompleteAdding();
+            }
+            catch (ObjectDisposedException)
+            {
             }
         }
 

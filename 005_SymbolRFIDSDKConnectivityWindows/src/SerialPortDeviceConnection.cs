@@ -5,8 +5,8 @@
  * whenever bytes arrive. That handler drains the port until the collected text ends with "\r\n" or
  * 100 consecutive empty reads pass, then queues any non-blank text. Connect and Disconnect open
  * and close the port and throw when it is already in the requested state. SendMessage writes the
- * string unchanged, and GetNextResponse blocks until a reply is queued. Dispose disconnects and
- * then releases the queue.
+ * string unchanged, and GetNextResponse blocks until a reply is queued. Dispose disconnects an
+ * open port and then releases the queue.
  */
 namespace Symbol.RFID.SDK.Connectivity.Windows
 {
@@ -169,8 +169,8 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             this.port.DataReceived += new SerialDataReceivedEventHandler(this.DataReceivedEventHandler);
 
             this.serialDataAccessSyncRoot = new Object();
-            // Lives as long as the object, so replies queued before a Disconnect can still be
-            // taken after a later Connect.
+            // Disconnect marks it complete and Connect renews it with the replies not yet taken,
+            // so replies queued before a Disconnect can still be taken after a later Connect.
             this.serialMessageQ = new BlockingCollection<string>();
         }
 
@@ -189,6 +189,10 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
 
             // Open throws if the port is missing or held by another process; the log line below is
             // then skipped.
+            if (this.serialMessageQ.IsAddingCompleted)
+            {
+                this.serialMessageQ = new BlockingCollection<string>(new ConcurrentQueue<string>(this.serialMessageQ));
+            }
             this.port.Open();
             Log.WriteLine("cnn", "device", "port opened");
         }
@@ -203,7 +207,13 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             // instead of doing nothing.
             if (this.IsPortAccessible)
             {
-                this.port.Close();
+                // The lock waits out a read of the receive handler. Callers waiting in
+                // GetNextResponse are woken once the queued replies are taken.
+                lock (this.serialDataAccessSyncRoot)
+                {
+                    this.port.Close();
+                    this.serialMessageQ.CompleteAdding();
+                }
             }
             else
             {
@@ -281,8 +291,13 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             while (this.IsPortAccessible)
             {
                 // ReadExisting returns whatever is buffered at this moment without waiting, so
-                // empty reads follow one another with no delay between them.
-                var serialData = this.port.ReadExisting();
+                // each empty read is followed by a short wait.
+                string serialData;
+                // Disconnect closes the port under the same lock, so it stays open for this read.
+                lock (this.serialDataAccessSyncRoot)
+                {
+                    serialData = this.IsPortAccessible ? this.port.ReadExisting() : String.Empty;
+                }
                 Log.WriteLine("cnn", "data read", serialData);
                 if (!String.IsNullOrEmpty(serialData))
                 {
@@ -300,6 +315,8 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 else
                 {
                     emptyReads++;
+                    // A short wait gives the next bytes of a reply time to arrive.
+                    System.Threading.Thread.Sleep(1);
                 }
 
                 // For example, if the reader sends "OK" and then pauses, "OK" is queued without a
@@ -312,13 +329,17 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 }
             }
 
-            // Blank or whitespace-only text, such as a lone "\r\n", is dropped instead of queued.
-            if (!string.IsNullOrEmpty(responseMessage.Trim()))
+            // Blank or whitespace-only text, such as a lone "\r\n", is dropped instead of queued,
+            // and so is text whose port Disconnect closed meanwhile.
+            lock (this.serialDataAccessSyncRoot)
             {
-                Log.WriteLine("cnn", "response", responseMessage);
-                // Queued on the SerialPort event thread; GetNextResponse takes it on the caller's
-                // thread.
-                this.serialMessageQ.Add(responseMessage);
+                if (!string.IsNullOrEmpty(responseMessage.Trim()) && this.IsPortAccessible)
+                {
+                    Log.WriteLine("cnn", "response", responseMessage);
+                    // Queued on the SerialPort event thread; GetNextResponse takes it on the caller's
+                    // thread.
+                    this.serialMessageQ.Add(responseMessage);
+                }
             }
         }
 
@@ -348,7 +369,11 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             {
                 // Call the disconnect Directly instead of invoking the IRfidDevice.Disconect()
                 // DNRFID-11041, 
-                this.Disconnect();
+                // Only an open port is disconnected, because Disconnect throws for a closed one.
+                if (this.IsPortAccessible)
+                {
+                    this.Disconnect();
+                }
 
                 // Null out the readerResponseFormatValidator;
                 this.readerResponseFormatValidator = null;

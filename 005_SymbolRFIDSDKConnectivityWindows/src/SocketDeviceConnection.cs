@@ -5,8 +5,9 @@
  * connects to that record's RFCOMM channel, checks that the stream can read and write, and starts
  * a background ReadStream thread. That thread appends decoded bytes to a buffer and queues it each
  * time it ends with "\r\n"; GetNextResponse takes from the same queue and blocks until a reply
- * arrives. SendMessage writes UTF-8 bytes to the stream. Disconnect aborts the thread and closes
- * the stream and then the client, and Dispose also releases the queue.
+ * arrives. SendMessage writes UTF-8 bytes to the stream. Disconnect aborts the thread, closes
+ * the stream and then the client, and marks the queue complete, as the thread does when the link
+ * ends; Dispose also releases the queue.
  */
 namespace Symbol.RFID.SDK.Connectivity.Windows
 {
@@ -180,8 +181,8 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             // Parse throws for text it cannot read as a Bluetooth address, so bad input fails at
             // construction rather than at Connect.
             this.bluetoothAddress = BluetoothAddress.Parse(readerInfo.ID);
-            // Created once here, so the queue and any replies still in it survive Disconnect and
-            // Connect cycles.
+            // Created here; Connect renews it after the link ended, so any replies still in it
+            // survive Disconnect and Connect cycles.
             this.streamMessageQ = new BlockingCollection<String>();
         }
 
@@ -194,6 +195,10 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
         public void Connect()
         {
             Log.WriteLine("cnn", "device", "SocketDeviceConnection");
+            if (this.streamMessageQ.IsAddingCompleted)
+            {
+                this.streamMessageQ = new BlockingCollection<String>(new ConcurrentQueue<String>(this.streamMessageQ));
+            }
             // A new client is made on every Connect. It is stored before the service lookup, so if
             // the lookup throws, the unconnected client stays in the field until Disconnect closes
             // it.
@@ -287,6 +292,16 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 }
             }
 
+            try
+            {
+                // Wakes callers waiting in GetNextResponse once the queued replies are taken.
+                this.streamMessageQ.CompleteAdding();
+            }
+            catch (Exception e)
+            {
+                Log.WriteLine("cnn", "Exception", e.Message);
+            }
+
             Log.WriteLine("cnn", "device", "stream closed");
         }
 
@@ -348,7 +363,7 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 {
                     byte[] readBuffer = new byte[1024];
                     // Read blocks until at least one byte arrives and returns 0 at end of stream,
-                    // in which case nothing is appended.
+                    // which ends the loop.
                     if (this.stream.Read(readBuffer, 0, readBuffer.Length) > 0)
                     {
                         // Decodes all 1024 bytes of the fresh, zero-filled buffer and trims NUL
@@ -359,27 +374,42 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                         responseMessage += serialData;
 
                         // Verify if the response received is completely
-                        if ((!string.IsNullOrEmpty(responseMessage.Trim()) && responseMessage.EndsWith(responseDelimitter)) || responseMessage.EndsWith(responseLineDelimitter))
+                        if (!string.IsNullOrEmpty(responseMessage.Trim()) && (responseMessage.EndsWith(responseDelimitter) || responseMessage.EndsWith(responseLineDelimitter)))
                         {
-                            // Reached whenever the buffer ends in "\r\n", because the "\r\n\r\n"
-                            // test is covered by that case; "A\r\nB" keeps waiting, while
-                            // "A\r\nB\r\n" is queued as one entry.
+                            // Reached whenever non-blank text ends in "\r\n", because the
+                            // "\r\n\r\n" test is covered by that case; "A\r\nB" keeps waiting,
+                            // while "A\r\nB\r\n" is queued as one entry.
                             Log.WriteLine("cnn", "response", responseMessage);
                             this.streamMessageQ.Add(responseMessage);
                             responseMessage = String.Empty;
                         }
                     }
+                    else
+                    {
+                        break;
+                    }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    // These two exception types are logged and the loop keeps running while the
-                    // client still reports connected.
+                    // These two exception types are logged and end the loop, because a closed or
+                    // failed stream fails every later read too.
                     Log.WriteLine("cnn", "Exception", e.Message);
+                    break;
                 }
                 catch (System.IO.IOException e)
                 {
                     Log.WriteLine("cnn", "Exception", e.Message);
+                    break;
                 }
+            }
+
+            try
+            {
+                // No more replies come from this link; a queue that Dispose released needs none.
+                this.streamMessageQ.CompleteAdding();
+            }
+            catch (ObjectDisposedException)
+            {
             }
         }
 

@@ -5,7 +5,7 @@
  * reader's ID as the value name. That is "4" after a successful open and "2" after a close, so the
  * key always holds the status of the most recent open or close for each reader. The event handler
  * drains the port until the text ends with "\r\n" or 100 consecutive empty reads pass, then queues
- * any non-blank text. Dispose disconnects and then releases the queue.
+ * any non-blank text. Dispose disconnects an open port and then releases the queue.
  */
 namespace Symbol.RFID.SDK.Connectivity.Windows
 {
@@ -190,8 +190,8 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             this.port.DataReceived += new SerialDataReceivedEventHandler(this.DataReceivedEventHandler);
 
             this.serialDataAccessSyncRoot = new Object();
-            // Lives as long as the object, so queued replies survive Disconnect and Connect
-            // cycles.
+            // Disconnect marks it complete and Connect renews it with the replies not yet taken,
+            // so queued replies survive Disconnect and Connect cycles.
             this.serialMessageQ = new BlockingCollection<string>();
         }
 
@@ -208,6 +208,10 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 throw new InvalidOperationException(this.errorMessage_ConnectionExists);
             }
 
+            if (this.serialMessageQ.IsAddingCompleted)
+            {
+                this.serialMessageQ = new BlockingCollection<string>(new ConcurrentQueue<string>(this.serialMessageQ));
+            }
             // If Open throws, the connected status is never written.
             this.port.Open();
             // A registry failure throws ApplicationException after the port has already opened, so
@@ -226,7 +230,13 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             // then not written.
             if (this.IsPortAccessible)
             {
-                this.port.Close();
+                // The lock waits out a read of the receive handler. Callers waiting in
+                // GetNextResponse are woken once the queued replies are taken.
+                lock (this.serialDataAccessSyncRoot)
+                {
+                    this.port.Close();
+                    this.serialMessageQ.CompleteAdding();
+                }
             }
             else
             {
@@ -303,9 +313,14 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             string responseMessage = String.Empty;
             while (this.IsPortAccessible)
             {
-                // ReadExisting returns only what is buffered right now, so empty reads repeat with
-                // no delay between them.
-                var serialData = this.port.ReadExisting();
+                // ReadExisting returns only what is buffered right now, so each empty read is
+                // followed by a short wait.
+                string serialData;
+                // Disconnect closes the port under the same lock, so it stays open for this read.
+                lock (this.serialDataAccessSyncRoot)
+                {
+                    serialData = this.IsPortAccessible ? this.port.ReadExisting() : String.Empty;
+                }
                 Log.WriteLine("cnn", "data read", serialData);
                 if (!String.IsNullOrEmpty(serialData))
                 {
@@ -321,6 +336,8 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 else
                 {
                     emptyReads++;
+                    // A short wait gives the next bytes of a reply time to arrive.
+                    System.Threading.Thread.Sleep(1);
                 }
 
                 // For example, "OK" followed by silence is queued without its line ending after
@@ -332,11 +349,15 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 }
             }
 
-            // Blank or whitespace-only text, such as a lone "\r\n", is dropped instead of queued.
-            if (!string.IsNullOrEmpty(responseMessage.Trim()))
+            // Blank or whitespace-only text, such as a lone "\r\n", is dropped instead of queued,
+            // and so is text whose port Disconnect closed meanwhile.
+            lock (this.serialDataAccessSyncRoot)
             {
-                Log.WriteLine("cnn", "response", responseMessage);
-                this.serialMessageQ.Add(responseMessage);
+                if (!string.IsNullOrEmpty(responseMessage.Trim()) && this.IsPortAccessible)
+                {
+                    Log.WriteLine("cnn", "response", responseMessage);
+                    this.serialMessageQ.Add(responseMessage);
+                }
             }
         }
 
@@ -400,7 +421,11 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             {
                 // Call the disconnect Directly instead of invoking the IRfidDevice.Disconect()
                 // DNRFID-11041, 
-                this.Disconnect();
+                // Only an open port is disconnected, because Disconnect throws for a closed one.
+                if (this.IsPortAccessible)
+                {
+                    this.Disconnect();
+                }
 
                 // Null out the readerResponseFormatValidator;
                 this.readerResponseFormatValidator = null;

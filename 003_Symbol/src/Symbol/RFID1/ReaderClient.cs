@@ -85,8 +85,9 @@ namespace Symbol.RFID1
             }
             catch (Exception)
             {
-                // Any failure leaves Connected false. Callers get no exception and must check
-                // Connected.
+                // Any failure closes what was opened and leaves Connected false. Callers get no
+                // exception and must check Connected.
+                CloseSocket();
                 this.Connected = false;
             }
 
@@ -109,6 +110,9 @@ namespace Symbol.RFID1
                     {
                         // Reads no more than is available, capped at the 1024-byte buffer.
                         int length = this.NetworkStream.Read(buff,0, Math.Min(buff.Length, ClientSocket.Client.Available));
+                        // Bytes past this read are zeroed, so a shorter read reports no bytes left
+                        // over from an earlier, longer one.
+                        Array.Clear(buff, length, buff.Length - length);
 
                         // Only the first 24 characters of the hex text are passed on.
                         OnDataRead(IPHelper.ToHexSeparatorString(buff, "").Substring(0, 24));

@@ -40,7 +40,8 @@ namespace Symbol.RFID1
         {
             var ReconnetCOunt = 0;
             // Up to 10 attempts. Stops early once connected or once inventory has started. Every
-            // pass with _Connected true starts a new tag-read thread.
+            // pass with _Connected true starts a new tag-read thread; a failed network connect
+            // leaves it false.
             do
             {
                 if (NetConnect())
@@ -52,7 +53,7 @@ namespace Symbol.RFID1
                 }
                 else
                 {
-                    _Connected = true;
+                    _Connected = false;
                 }
                 if (_Connected)
                 {
@@ -172,7 +173,7 @@ namespace Symbol.RFID1
         }
         private void TagInfoReceive(object start)
         {
-            // start never changes inside the loop, so the thread ends only by abort or exception.
+            // start never changes inside the loop, so the thread ends only by abort.
             while (Convert.ToBoolean(start)) //读标签
             {
                 try
@@ -221,9 +222,10 @@ namespace Symbol.RFID1
                         }
                     }
                 }
-                catch (Exception e)
-                {               
-                    throw e;
+                catch (Exception)
+                {
+                    // A failed receive or a failing subscriber skips the rest of this list; the
+                    // next pass reads on.
                 }
 
             }
@@ -234,11 +236,15 @@ namespace Symbol.RFID1
             {
                 if (InventoryStart)
                 {
-                    // A read within the last 5 seconds counts as connected. Otherwise the earlier
-                    // value of _Connected is returned unchanged.
+                    // A read within the last 5 seconds counts as connected, and none as
+                    // disconnected.
                     if (DateTime.Now.Subtract(LastTimeHeart).TotalSeconds < 5)
                     {
                         _Connected = true;
+                    }
+                    else
+                    {
+                        _Connected = false;
                     }
                 }
                 else
