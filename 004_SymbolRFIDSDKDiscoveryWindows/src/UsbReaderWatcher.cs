@@ -171,7 +171,8 @@ namespace Symbol.RFID.SDK.Discovery.Windows
         /// <summary>
         /// Teardown first frees the shared instance slot for the next GetInstance, then disposes
         /// the USB event source and waits one second so no further notifications are added. It
-        /// then aborts the processor, waits two seconds and disposes the queue. Errors are swallowed, and disposedValue makes repeated calls do nothing.
+        /// then aborts the processor, waits two seconds and disposes the queue. Errors are
+        /// swallowed, and disposedValue makes repeated calls do nothing.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {

@@ -187,12 +187,12 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 throw new InvalidOperationException(this.errorMessage_ConnectionExists);
             }
 
-            // Open throws if the port is missing or held by another process; the log line below is
-            // then skipped.
             if (this.serialMessageQ.IsAddingCompleted)
             {
                 this.serialMessageQ = new BlockingCollection<string>(new ConcurrentQueue<string>(this.serialMessageQ));
             }
+            // Open throws if the port is missing or held by another process; the log line below is
+            // then skipped.
             this.port.Open();
             Log.WriteLine("cnn", "device", "port opened");
         }
@@ -336,8 +336,8 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 if (!string.IsNullOrEmpty(responseMessage.Trim()) && this.IsPortAccessible)
                 {
                     Log.WriteLine("cnn", "response", responseMessage);
-                    // Queued on the SerialPort event thread; GetNextResponse takes it on the caller's
-                    // thread.
+                    // Queued on the SerialPort event thread; GetNextResponse takes it on the
+                    // caller's thread.
                     this.serialMessageQ.Add(responseMessage);
                 }
             }
