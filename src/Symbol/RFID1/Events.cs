@@ -9,7 +9,7 @@ namespace Symbol.RFID1
             var func = ReadNotify;
             // Returns false when nobody subscribes. With several handlers, the last handler's
             // result is returned.
-            return func?.Invoke(sender, readerTag) ?? new bool();
+            return func?.Invoke(sender, readerTag) ?? false;
         }
 
         public void OnStatusNotify(object sender, IReaderTag readerTag)

@@ -97,7 +97,7 @@ namespace Symbol.RFID1
         /// </summary>
         public void Receive()
         {
-            bool flag = true;
+            bool receiving = true;
             var buff = new byte[1024];
 
             // The loop ends only through an exception. Each one closes the socket and clears
@@ -122,26 +122,26 @@ namespace Symbol.RFID1
                        
                         // Throwing here sends a dropped connection into the general catch below,
                         // which ends the loop. The 2 ms sleep limits polling while idle.
-                        if (!IPHelper.SocketConnected3(this.ClientSocket.Client))throw new Exception("Connection not found");
+                        if (!IPHelper.SocketConnected(this.ClientSocket.Client))throw new Exception("Connection not found");
                         Thread.Sleep(2);
                     }
                 }
                 catch (SocketException)
                 {
-                    flag = false;
+                    receiving = false;
                     this.Connected = false;
         
                     CloseSocket();
                 }
                 catch (Exception)
                 {
-                    flag = false;
+                    receiving = false;
                     this.Connected = false;
                     CloseSocket();
                 }
 
             }
-            while (flag);
+            while (receiving);
         }
         public void OnDataRead(string tagId)
         {
@@ -161,15 +161,15 @@ namespace Symbol.RFID1
             {
                 try
                 {
-                    char[] Data = data.ToCharArray();
-                    byte[] By = new byte[Data.Length];
-                    for (int i = 0; i < Data.Length; i++)
+                    char[] chars = data.ToCharArray();
+                    byte[] bytes = new byte[chars.Length];
+                    for (int i = 0; i < chars.Length; i++)
                     {
                         // Each char keeps only its low 8 bits. For example, 'A' (0x41) is sent as
                         // 0x41, but U+20AC becomes 0xAC.
-                        By[i] = (byte)Data[i];
+                        bytes[i] = (byte)chars[i];
                     }
-                    this.NetworkStream.Write(By, 0, By.Length);
+                    this.NetworkStream.Write(bytes, 0, bytes.Length);
 
                 }
                 catch (Exception)

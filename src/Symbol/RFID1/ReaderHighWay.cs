@@ -12,7 +12,7 @@ namespace Symbol.RFID1
         /// <summary>
         /// One lazily created, thread-safe reader instance is shared by every ReaderHighWay object.
         /// </summary>
-        protected static GRreader.UHFreader UHFReader { get { return Linstance.Value; } }
+        protected static GRreader.UHFreader UHFReader { get { return LazyUHFReader.Value; } }
         /// <summary>
         /// Reading Connected calls IsConnected, which may query the reader and update _Connected.
         /// </summary>
@@ -21,7 +21,7 @@ namespace Symbol.RFID1
         protected DateTime LastTimeGPI { get; set; }
         protected bool InventoryStart { get; set; }
         private Thread _ThdReadTag = null;
-        private static readonly Lazy<GRreader.UHFreader> Linstance =
+        private static readonly Lazy<GRreader.UHFreader> LazyUHFReader =
      new Lazy<GRreader.UHFreader>(() => new GRreader.UHFreader(), true);
         public ReaderHighWay()
         {
@@ -38,7 +38,7 @@ namespace Symbol.RFID1
         }
         public bool Connect()
         {
-            var ReconnetCOunt = 0;
+            var reconnectCount = 0;
             // Up to 10 attempts. Stops early once connected or once inventory has started. Every
             // pass with _Connected true starts a new tag-read thread; a failed network connect
             // leaves it false.
@@ -59,9 +59,9 @@ namespace Symbol.RFID1
                 {
                     ReaderStart(true);
                 }
-                ReconnetCOunt++;
+                reconnectCount++;
             }
-            while (!_Connected && !InventoryStart && ReconnetCOunt < 10);
+            while (!_Connected && !InventoryStart && reconnectCount < 10);
             return _Connected;
         }
         public bool NetConnect()

@@ -43,7 +43,7 @@ namespace Symbol.RFID1
         /// False once the peer has closed the link: the socket reads as readable with nothing
         /// available.
         /// </summary>
-        public bool SocketConnected3(Socket socket)
+        public bool SocketConnected(Socket socket)
         {
             return !(socket.Poll(1000, SelectMode.SelectRead) && socket.Available == 0);
         }

@@ -41,7 +41,7 @@ namespace Symbol.Extensions.Compatibility.System
                 if (!enumType.IsEnum)
                     throw new ArgumentException("enumType must be an enumerated type", "enumType");
 
-                FieldInfo[] fields = enumType.GetFields().ToArray();
+                FieldInfo[] fields = enumType.GetFields();
 
                 // field not used in enumeration
                 string[] retVal = new string[fields.Length - 1];
@@ -50,7 +50,7 @@ namespace Symbol.Extensions.Compatibility.System
                 // therefore gives four fields and a three-element array.
                 for (int i = 1; i < fields.Length; i++)
                 {
-                    retVal[(i - 1)] = fields[i].Name;
+                    retVal[i - 1] = fields[i].Name;
                 }
 
                 return retVal;

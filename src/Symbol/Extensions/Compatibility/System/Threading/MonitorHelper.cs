@@ -12,9 +12,9 @@ namespace Symbol.Extensions.Compatibility.System.Threading
 {
       public class MonitorHelper
         {
-            public static bool IsEntered(Object synRoot)
+            public static bool IsEntered(Object syncRoot)
             {
-                if (synRoot == null)
+                if (syncRoot == null)
                 {
                     throw new ArgumentNullException("syncRoot");
                 }
@@ -27,10 +27,10 @@ namespace Symbol.Extensions.Compatibility.System.Threading
                 // cannot run it inline on the calling thread.
                 Task task = Task.Factory.StartNew(() =>
                 {
-                    isAlreadyEntered = !Monitor.TryEnter(synRoot);
+                    isAlreadyEntered = !Monitor.TryEnter(syncRoot);
                     if (!isAlreadyEntered)
                     {
-                        Monitor.Exit(synRoot);
+                        Monitor.Exit(syncRoot);
                     }
                 }, TaskCreationOptions.LongRunning);
                 task.Wait();

@@ -307,9 +307,9 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                         // Decodes all 1024 bytes and trims NUL characters from both ends. For
                         // example, 4 received bytes "OK\r\n" decode to "OK\r\n" followed by 1020
                         // NULs, which trims to "OK\r\n".
-                        var serialData = System.Text.Encoding.UTF8.GetString(readBuffer, 0, readBuffer.Length).Trim('\0');
-                        Log.WriteLine("cnn", "data read", serialData);
-                        responseMessage += serialData;
+                        var receivedData = System.Text.Encoding.UTF8.GetString(readBuffer, 0, readBuffer.Length).Trim('\0');
+                        Log.WriteLine("cnn", "data read", receivedData);
+                        responseMessage += receivedData;
 
                         // Verify if the response received is completely
                         if (!string.IsNullOrEmpty(responseMessage.Trim()) && (responseMessage.EndsWith(responseDelimitter) || responseMessage.EndsWith(responseLineDelimitter)))

@@ -369,9 +369,9 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                         // Decodes all 1024 bytes of the fresh, zero-filled buffer and trims NUL
                         // characters from both ends; 4 received bytes "OK\r\n" leave 1020 NULs
                         // that the trim removes.
-                        var serialData = System.Text.Encoding.UTF8.GetString(readBuffer, 0, readBuffer.Length).Trim('\0');
-                        Log.WriteLine("cnn", "data read", serialData);
-                        responseMessage += serialData;
+                        var receivedData = System.Text.Encoding.UTF8.GetString(readBuffer, 0, readBuffer.Length).Trim('\0');
+                        Log.WriteLine("cnn", "data read", receivedData);
+                        responseMessage += receivedData;
 
                         // Verify if the response received is completely
                         if (!string.IsNullOrEmpty(responseMessage.Trim()) && (responseMessage.EndsWith(responseDelimitter) || responseMessage.EndsWith(responseLineDelimitter)))
@@ -430,10 +430,10 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
                 int rfCommStreamChannel = -1;
                 // Queries the remote device for its Serial Port service records, which requires
                 // the device to be reachable at that moment.
-                var rfCommStreams = new BluetoothDeviceInfo(bluetoothAddress).GetServiceRecords(BluetoothService.SerialPort);
-                for (int ctr = 0; ctr < rfCommStreams.Length; ctr++)
+                var serviceRecords = new BluetoothDeviceInfo(bluetoothAddress).GetServiceRecords(BluetoothService.SerialPort);
+                for (int ctr = 0; ctr < serviceRecords.Length; ctr++)
                 {
-                    var serviceRecord = rfCommStreams[ctr];
+                    var serviceRecord = serviceRecords[ctr];
                     // Dump renders the whole record as text, so the description may match anywhere
                     // in it; the first matching record wins.
                     if (ServiceRecordUtilities.Dump(serviceRecord).Contains(serviceDescription))

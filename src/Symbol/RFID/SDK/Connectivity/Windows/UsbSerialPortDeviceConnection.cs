@@ -371,19 +371,19 @@ namespace Symbol.RFID.SDK.Connectivity.Windows
             try
             {
                 //Open or Create RegistryKey.
-                RegistryKey DeviceConnecionStatusValue = Registry.CurrentUser.OpenSubKey(RegistryKeyPath,
+                RegistryKey deviceConnectionStatusKey = Registry.CurrentUser.OpenSubKey(RegistryKeyPath,
                                                                                 RegistryKeyPermissionCheck.ReadWriteSubTree);
                 // OpenSubKey returns null when the key does not exist yet; CreateSubKey then
                 // creates it together with any missing parent keys under the current user. The
                 // value named by the reader ID is then overwritten, for example "4" on Connect and
                 // "2" on the next Disconnect.
-                if (DeviceConnecionStatusValue == null)
-                    DeviceConnecionStatusValue = Registry.CurrentUser.CreateSubKey(RegistryKeyPath,
+                if (deviceConnectionStatusKey == null)
+                    deviceConnectionStatusKey = Registry.CurrentUser.CreateSubKey(RegistryKeyPath,
                                                                                 RegistryKeyPermissionCheck.ReadWriteSubTree);
                 //Set key with device id and status as value
-                DeviceConnecionStatusValue.SetValue(readerInfo.ID, status);
+                deviceConnectionStatusKey.SetValue(readerInfo.ID, status);
                 //Close RegistryKey
-                DeviceConnecionStatusValue.Close();
+                deviceConnectionStatusKey.Close();
             }
             catch (Exception ex)
             {

@@ -121,7 +121,7 @@ namespace Symbol.RFID.SDK.Discovery.Windows
                     var handler = ReaderAppeared;
                     if (handler !=null)
                     {
-                        ReaderInfo readerInfo = new ReaderInfo(e.Device.DeviceName.ToString(), e.Device.DeviceAddress.ToString(), "COM0", ReaderStatus.READY_TO_PAIR);
+                        ReaderInfo readerInfo = new ReaderInfo(e.Device.DeviceName, e.Device.DeviceAddress.ToString(), "COM0", ReaderStatus.READY_TO_PAIR);
                         // Running the handler on the thread pool keeps a slow subscriber from
                         // stalling the queue. As a result, events for successive notifications may
                         // reach subscribers in any order.
@@ -135,7 +135,7 @@ namespace Symbol.RFID.SDK.Discovery.Windows
                     var handler = ReaderDisappeared;
                     if (handler != null)
                     {
-                        ReaderInfo readerInfo = new ReaderInfo(e.Device.DeviceName.ToString(), e.Device.DeviceAddress.ToString(), "COM0", ReaderStatus.GONE);
+                        ReaderInfo readerInfo = new ReaderInfo(e.Device.DeviceName, e.Device.DeviceAddress.ToString(), "COM0", ReaderStatus.GONE);
                         Task.Run(()=>handler(this, new ReaderStatusChangedEventArgs(readerInfo)));
                     }
                 }
@@ -151,7 +151,7 @@ namespace Symbol.RFID.SDK.Discovery.Windows
                         var handler = ReaderConnected;
                         if (handler != null)
                         {
-                            ReaderInfo readerInfo = new ReaderInfo(e.Device.DeviceName.ToString(), e.Device.DeviceAddress.ToString(), "COM0", ReaderStatus.CONNECTED);
+                            ReaderInfo readerInfo = new ReaderInfo(e.Device.DeviceName, e.Device.DeviceAddress.ToString(), "COM0", ReaderStatus.CONNECTED);
                             Task.Run(() => handler(this, new ReaderStatusChangedEventArgs(readerInfo)));
                         }
                     }
@@ -163,7 +163,7 @@ namespace Symbol.RFID.SDK.Discovery.Windows
                     var handler = ReaderDisconnected;
                     if (handler != null)
                     {
-                        ReaderInfo readerInfo = new ReaderInfo(e.Device.DeviceName.ToString(), e.Device.DeviceAddress.ToString(), "COM0", ReaderStatus.DISCONNECTED);
+                        ReaderInfo readerInfo = new ReaderInfo(e.Device.DeviceName, e.Device.DeviceAddress.ToString(), "COM0", ReaderStatus.DISCONNECTED);
                         Task.Run(() => handler(this, new ReaderStatusChangedEventArgs(readerInfo)));
                     }
                 }

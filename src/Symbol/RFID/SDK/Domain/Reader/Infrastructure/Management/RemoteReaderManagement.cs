@@ -50,13 +50,13 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
         {   
             List<IRfidReaderInfo> deviceList = new List<IRfidReaderInfo>();
             // Create RFID client.
-            BluetoothClient BTClient = new BluetoothClient();
+            BluetoothClient bluetoothClient = new BluetoothClient();
             try
             {
             
 
                 // Discover bluetooth reader devices.
-                BluetoothDeviceInfo[] devices = BTClient.DiscoverDevices(MAX_DEVICE_COUNT, true, true, false);
+                BluetoothDeviceInfo[] devices = bluetoothClient.DiscoverDevices(MAX_DEVICE_COUNT, true, true, false);
 
                 // The discovery above asks for at most 100 devices, including authenticated and
                 // remembered ones but not unknown ones. This switch keeps only devices whose
@@ -84,7 +84,7 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
                         string comPortName = GetRFIDPortNumber(device.DeviceAddress.ToString());
                         // A connected device maps to ReaderStatus.Connected and any other to
                         // Available; this overload is given no communication mode.
-                        ReaderInfo newRFIDReader = new ReaderInfo(device.DeviceName.ToString(), device.DeviceAddress.ToString(),
+                        ReaderInfo newRFIDReader = new ReaderInfo(device.DeviceName, device.DeviceAddress.ToString(),
                             comPortName,
                             device.Connected ? ReaderStatus.Connected : ReaderStatus.Available);
                         deviceList.Add(newRFIDReader);
@@ -92,14 +92,14 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
                 }
 
                 // Close client.
-                BTClient.Close();            
+                bluetoothClient.Close();            
             
             }
             catch(Exception ex)
             {
                 // Any failure from discovery, WMI or the registry closes the client and reaches the
                 // caller, and the readers collected so far are discarded.
-                BTClient.Close();
+                bluetoothClient.Close();
                 throw ex;
             }
 
@@ -192,30 +192,30 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
                                 RegistryKey serviceGuidStorageKey = registryKey.OpenSubKey(entryName);
                                 // The GUID, braces included, runs from the first '{' to the first
                                 // '}' of the device ID.
-                                int ind1 = deviceId.IndexOf("{");
-                                string dev2 = deviceId.Substring(ind1, deviceId.IndexOf("}") - ind1 + 1);
-                                RegistryKey deviceKey = serviceGuidStorageKey.OpenSubKey(dev2);
+                                int guidStart = deviceId.IndexOf("{");
+                                string serviceGuid = deviceId.Substring(guidStart, deviceId.IndexOf("}") - guidStart + 1);
+                                RegistryKey serviceGuidKey = serviceGuidStorageKey.OpenSubKey(serviceGuid);
 
                                 // The text after the last underscore names the per-port subkey
                                 // that holds PriLangServiceName. A ServicesFor key without this
                                 // GUID or port gives no name, and the next one is tried.
-                                string portOrign = deviceId.Substring(deviceId.LastIndexOf("_") + 1);
-                                RegistryKey portKey = deviceKey?.OpenSubKey(portOrign);
+                                string portKeyName = deviceId.Substring(deviceId.LastIndexOf("_") + 1);
+                                RegistryKey portKey = serviceGuidKey?.OpenSubKey(portKeyName);
                                 object nameEntry = portKey?.GetValue("PriLangServiceName");
                                 portKey?.Close();
-                                deviceKey?.Close();
+                                serviceGuidKey?.Close();
                                 serviceGuidStorageKey.Close();
 
                                 if (nameEntry != null)
                                 {
-                                    byte[] bName = nameEntry as byte[];
+                                    byte[] serviceNameBytes = nameEntry as byte[];
 
                                     // The name is stored as bytes, so NULs and padding are
                                     // stripped before the RFID prefix test.
-                                    if (Encoding.UTF8.GetString(bName).Replace("\0", string.Empty).Trim().StartsWith(COM_SERVICE_PREFIX))
+                                    if (Encoding.UTF8.GetString(serviceNameBytes).Replace("\0", string.Empty).Trim().StartsWith(COM_SERVICE_PREFIX))
                                     {
-                                        string sname = bluetoothDevice["Name"].ToString();
-                                        Match m = regex.Match(sname);
+                                        string entityName = bluetoothDevice["Name"].ToString();
+                                        Match m = regex.Match(entityName);
 
                                         if (m.Success)
                                         {

@@ -18,12 +18,12 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
         {
             List<IRfidReaderInfo> deviceList = new List<IRfidReaderInfo>();
             // Create USB client.
-            UsbDeviceClient USBclient = new UsbDeviceClient();
+            UsbDeviceClient usbClient = new UsbDeviceClient();
             try
             {
 
                 // Discover usb reader devices.
-                UsbDeviceInfo[] devices = USBclient.DiscoverDevices();
+                UsbDeviceInfo[] devices = usbClient.DiscoverDevices();
 
                 // Connected keeps Configured devices and Unconnected keeps AvailableNotOpen ones,
                 // so a device in any other status appears only under another option.
@@ -48,7 +48,7 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
                     {
                         // The device identifier fills the address slot and COMPort fills the port
                         // slot; any status other than Configured is reported as Available.
-                        ReaderInfo newRFIDReader = new ReaderInfo(device.DeviceName.ToString(), device.DeviceIdentifier.ToString(),
+                        ReaderInfo newRFIDReader = new ReaderInfo(device.DeviceName, device.DeviceIdentifier.ToString(),
                             device.COMPort.ToString(),
                             device.Status == UsbDeviceStatus.Configured ? ReaderStatus.Connected : ReaderStatus.Available,
                             ReaderCommunicationMode.USB
@@ -58,13 +58,13 @@ namespace Symbol.RFID.SDK.Domain.Reader.Infrastructure.Management
                 }
 
                 // Close client.
-                USBclient.Close();
+                usbClient.Close();
 
             }
             catch (Exception ex)
             {
                 // Failures close the client and reach the caller, and no partial list is returned.
-                USBclient.Close();
+                usbClient.Close();
                 throw ex;
             }
 
