@@ -35,7 +35,10 @@ namespace Symbol.RFID.SDK.Tests
 
         private void Radio(params string[] devices)
         {
-            File.WriteAllLines(radioFile, devices);
+            // Written aside and renamed into place, so the polling stand-in never reads it half written.
+            File.WriteAllLines(radioFile + ".new", devices);
+            if (File.Exists(radioFile)) File.Replace(radioFile + ".new", radioFile, null);
+            else File.Move(radioFile + ".new", radioFile);
         }
 
         [Fact]

@@ -25,7 +25,10 @@ namespace Symbol.RFID.SDK.Tests
 
         private void Attach(params string[] devices)
         {
-            File.WriteAllLines(deviceFile, devices);
+            // Written aside and renamed into place, so the polling stand-in never reads it half written.
+            File.WriteAllLines(deviceFile + ".new", devices);
+            if (File.Exists(deviceFile)) File.Replace(deviceFile + ".new", deviceFile, null);
+            else File.Move(deviceFile + ".new", deviceFile);
         }
 
         [Fact]
