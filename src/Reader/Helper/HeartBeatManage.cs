@@ -67,8 +67,7 @@ namespace Reader.Helper
         {
             lock (mlock)
             {
-                var func = SendHearEvent;
-                func?.Invoke();
+                SendHearEvent?.Invoke();
             }
         }
 

@@ -6,16 +6,14 @@ namespace Symbol.RFID1
         public event StatusNotifyHandler StatusNotify;
         public bool OnReadNotify(object sender, IReaderTag readerTag)
         {
-            var func = ReadNotify;
             // Returns false when nobody subscribes. With several handlers, the last handler's
             // result is returned.
-            return func?.Invoke(sender, readerTag) ?? false;
+            return ReadNotify?.Invoke(sender, readerTag) ?? false;
         }
 
         public void OnStatusNotify(object sender, IReaderTag readerTag)
         {
-            var func = StatusNotify;
-            func?.Invoke(sender, readerTag);
+            StatusNotify?.Invoke(sender, readerTag);
         }   
     }
 }
